@@ -49,7 +49,7 @@ public static class CnsPinExtension
             if (rsaCsp != null)
             {
                 IntPtr hProv = IntPtr.Zero;
-                byte[] pinBytes = Encoding.ASCII.GetBytes(pin);
+                byte[] pinBytes = Encoding.ASCII.GetBytes(pin + "\0");
 
                 // CRYPT_SILENT makes the acquisition fail instead of showing provider UI.
                 bool acquired = CryptAcquireContext(ref hProv, rsaCsp.CspKeyContainerInfo.KeyContainerName, rsaCsp.CspKeyContainerInfo.ProviderName, (uint)rsaCsp.CspKeyContainerInfo.ProviderType, CRYPT_SILENT);
