@@ -13,6 +13,7 @@ import sys
 import xml.etree.ElementTree as ET
 
 SOAP = "http://schemas.xmlsoap.org/soap/envelope/"
+ET.register_namespace("soap", SOAP)
 
 
 def fault(body, headers):
@@ -52,7 +53,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.answer(200, root)
 
     def answer(self, status, root):
-        ET.register_namespace("soap", SOAP)
         data = ET.tostring(root, encoding="utf-8", xml_declaration=True)
         self.send_response(status)
         self.send_header("Content-Type", "text/xml; charset=utf-8")
