@@ -46,8 +46,9 @@ public sealed class Run : IDisposable
         info.Environment.Remove("CNS_PIN");
         if (cnsPin != null) info.Environment["CNS_PIN"] = cnsPin;
         Process = new Process { StartInfo = info };
-        Process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        Process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        DataReceivedEventHandler collect = (_, e) => { lock (output) output.AppendLine(e.Data); };
+        Process.OutputDataReceived += collect;
+        Process.ErrorDataReceived += collect;
         Process.Start();
         Process.BeginOutputReadLine();
         Process.BeginErrorReadLine();
