@@ -110,9 +110,14 @@ class Program
             File.Move(cFileEndpoint, cFileEndpointOld);
 
             string targetUrl = cEndpointUrl;
-            // A malformed endpoint throws here, outside any handler, and ends the program; the
-            // files are already renamed, so the same request is not picked up again.
-            Uri uri = new Uri(targetUrl);
+            // A malformed or empty endpoint, or one that is not http(s), is answered with E003 and
+            // the loop waits for the next request; the files are already renamed, so the same
+            // request is not picked up again.
+            Uri uri;
+            if (!Uri.TryCreate(targetUrl, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)) {
+                fReturn("E003", "Endpoint non valido: " + targetUrl);
+                continue;
+            }
             ServicePoint sp = ServicePointManager.FindServicePoint(uri);
             // Keeps up to ten connections to this host, idle for up to ten minutes, so later
             // requests can reuse the TLS session already authenticated with the card.
@@ -144,6 +149,7 @@ class Program
                 httpRequest.Headers.Add("SOAPAction", "");
                 httpRequest.Headers.Add("MIME-Version", "1.0");
                 httpRequest.Headers.Add("Accept-Encoding", "gzip,deflate");
+                httpRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 httpRequest.ContentType = "multipart/related; type=\"application/xop+xml\"; start=\"20022004\"; start-info=\"text/xml\" ; boundary=\"Part_Tes\" ";
                 httpRequest.Accept = "*/*";
             }
@@ -178,6 +184,10 @@ class Program
                     Console.WriteLine(errBody);
                     File.WriteAllText(cFileResponse, errBody);
                 }
+            } else {
+                // No reply at all (timeout, refused connection, TLS failure): E002, so the caller
+                // does not read the previous response.
+                fReturn("E002", "Errore di comunicazione: " + wex.Message);
             }
             Console.WriteLine("\n=== FULL ERROR ===\n" + wex.Message);
         }

@@ -4,8 +4,10 @@
 HTTPS on localhost:PORT with DIR's server certificate (made by stubs/cns-card.sh), requiring a client
 certificate signed by DIR's CA, as the real service requires the card. Each POST is answered with
 what arrived (service path, client CN, Content-Type, SOAPAction, body length), or with a SOAP Fault
-(500) when the body is not what its Content-Type declares. Usage: fse_server.py PORT DIR
+(500) when the body is not what its Content-Type declares; gzip-compressed when the request
+accepts gzip. Usage: fse_server.py PORT DIR
 """
+import gzip
 import http.server
 import os
 import ssl
@@ -56,6 +58,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         data = ET.tostring(root, encoding="utf-8", xml_declaration=True)
         self.send_response(status)
         self.send_header("Content-Type", "text/xml; charset=utf-8")
+        if "gzip" in self.headers.get("Accept-Encoding", ""):
+            data = gzip.compress(data)
+            self.send_header("Content-Encoding", "gzip")
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
         self.wfile.write(data)

@@ -17,10 +17,10 @@ public class ProgramTests : IClassFixture<StandIns>
     private string Response => File.Exists(work + "01response.xml") ? File.ReadAllText(work + "01response.xml") : "";
 
     // The endpoint file appears whole and last, as the program expects.
-    private void Send(string service, string query)
+    private void Send(string service, string query, string endpoint = null)
     {
         File.WriteAllText(work + "01query.txt", query);
-        File.WriteAllText(work + "next", $"https://localhost:{standIns.Port}/services/{service}");
+        File.WriteAllText(work + "next", endpoint ?? $"https://localhost:{standIns.Port}/services/{service}");
         File.Move(work + "next", work + "01endpoint.txt");
     }
 
@@ -73,13 +73,17 @@ public class ProgramTests : IClassFixture<StandIns>
     }
 
     [Fact]
-    public void ErrorBodyReachesResponseFileAndLoopGoesOn()
+    public void ErrorsReachResponseFileAndLoopGoesOn()
     {
         using var run = Start(null, "1A2B3C4D");
         Send("fseRecuperoContesto", "non XML");
         Assert.True(Answered("<faultstring>XML non ben formato"), run.Output);
         Assert.True(run.WaitFor("=== FULL ERROR ==="), run.Output);
         Assert.Contains("<faultstring>XML non ben formato", run.Output);
+        Send(null, "<a/>", "https://localhost:1/services/fseRecuperoContesto");
+        Assert.True(Answered("<codice>E002</codice>"), run.Output);
+        Send(null, "<a/>", "");
+        Assert.True(Answered("<codice>E003</codice>"), run.Output);
         Send("fseRecuperoContesto", "<a/>");
         Assert.True(Answered("<cn>RSSMRA80A01F839X</cn>"), run.Output);
     }
