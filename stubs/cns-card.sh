@@ -15,8 +15,15 @@ sign() { # name subject serial extensions
 }
 sign server "/CN=localhost" 01 "subjectAltName=DNS:localhost,IP:127.0.0.1
 extendedKeyUsage=serverAuth"
-sign card "/C=IT/SN=ROSSI/GN=MARIO/serialNumber=IT:RSSMRA80A01F839X/CN=RSSMRA80A01F839X" \
-  "$serial" "extendedKeyUsage=clientAuth"
+full() { # key: every private part of the 2048-bit key at its full length
+  openssl rsa -in "$1" -traditional -outform DER | openssl asn1parse -inform DER |
+    awk -F: '/INTEGER/ { n++; if (n > 3 && length($NF) != (n == 4 ? 512 : 256)) bad = 1 } END { exit bad || n != 9 }'
+}
+# Mono's store loses a private key with a part a byte short (about one in fifty): make the card again.
+until full card.key 2>/dev/null; do
+  sign card "/C=IT/SN=ROSSI/GN=MARIO/serialNumber=IT:RSSMRA80A01F839X/CN=RSSMRA80A01F839X" \
+    "$serial" "extendedKeyUsage=clientAuth"
+done
 openssl pkcs12 -export -in card.pem -inkey card.key -out card.pfx -passout pass:cns \
   -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 certmgr -add -c -p cns My card.pfx
