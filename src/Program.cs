@@ -109,13 +109,12 @@ class Program
             File.Move(cFileQuery, cFileQueryOld);
             File.Move(cFileEndpoint, cFileEndpointOld);
 
-            string targetUrl = cEndpointUrl;
             // A malformed or empty endpoint, or one that is not http(s), is answered with E003 and
             // the loop waits for the next request; the files are already renamed, so the same
             // request is not picked up again.
             Uri uri;
-            if (!Uri.TryCreate(targetUrl, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)) {
-                fReturn("E003", "Endpoint non valido: " + targetUrl);
+            if (!Uri.TryCreate(cEndpointUrl, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)) {
+                fReturn("E003", "Endpoint non valido: " + cEndpointUrl);
                 continue;
             }
             ServicePoint sp = ServicePointManager.FindServicePoint(uri);
@@ -125,7 +124,7 @@ class Program
             sp.MaxIdleTime = 600000;
 
             Console.WriteLine("\n--- ESECUZIONE RICHIESTA ---");
-            EseguiChiamataHttp(targetUrl, data, cert);
+            EseguiChiamataHttp(cEndpointUrl, data, cert);
 
             // The console is hidden after the first request; later iterations run with no visible
             // window.
