@@ -89,7 +89,7 @@ class Program
             // last, since the query may be read as soon as the pair is seen.
             while (!File.Exists(cFileQuery) || !File.Exists(cFileEndpoint)) {
                 Console.Write(clessidra[zOrology] + "\r");
-                zOrology = (zOrology + 1) % 4;
+                zOrology = (zOrology + 1) % clessidra.Length;
                 System.Threading.Thread.Sleep(1000);
             }
 
